@@ -1,0 +1,6 @@
+namespace Tray_Mac {
+	public enum MessageMode {
+		Chat,
+		Note
+	}
+}

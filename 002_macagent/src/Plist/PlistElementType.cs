@@ -1,0 +1,16 @@
+using System;
+
+namespace MacAgent.Plist
+{
+	public enum PlistElementType
+	{
+		String,
+		Integer,
+		Real,
+		Dict,
+		Array,
+		Plist,
+		Bool,
+		Data
+	}
+}
