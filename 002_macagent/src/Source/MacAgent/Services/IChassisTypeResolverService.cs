@@ -1,0 +1,7 @@
+namespace MacAgent.SystemProfiler
+{
+    public interface IChassisTypeResolverService
+    {
+        string ResolveChassisType(string fallbackModelID = null);
+    }
+}
