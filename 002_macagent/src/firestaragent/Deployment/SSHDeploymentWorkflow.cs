@@ -100,13 +100,14 @@ namespace MacAgent.Deployment
                     Logger.Info("Keyboard interactive authentication - successfully.");
                     PlatformLog("Keyboard interactive authentication - successfully.");
                 }
-                catch (SshAuthenticationException)
+                catch (SshAuthenticationException e)
                 {
                     Logger.Warn("Keyboard interactive authentication failed.");
                     PlatformLog("Keyboard interactive authentication failed.");
 
                     sshClient = null;
                     sftpClient = null;
+                    throw new DeployAccessDeniedException("Keyboard interactive authentication failed.", e);
                 }
                 catch (System.Exception e)
                 {
