@@ -86,7 +86,7 @@ namespace MacAgent.Monitoring
                                 // ok to do a non agregate calc for a single instance
                                 // get percent used
                                 // usage = total-available/total*100
-                                return 100f - (((float)d.AvailableFreeSpace / (float)d.TotalSize) * 100);
+                                return ((float)d.AvailableFreeSpace / (float)d.TotalSize) * 100;
                             }
                             if (this._countername == MegabytesFreeCounter)
                             {
