@@ -170,7 +170,7 @@ namespace MacAgent.EndpointSecurity.Webroot
         public static void CleanupWebrootData()
         {
             FileUtil.SilentDelete(WebrootHelperConsts.AGENTDATAPATH_JSON);
-            FileUtil.SilentDelete(WebrootHelperConsts.AGENTDATAPATH_PLIST);
+            FileUtil.SilentDelete(WebrootHelperConsts.AGENTDATAPATH_PLIST2);
         }
     }
 }
