@@ -7,7 +7,6 @@ using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using System.Threading;
 using AlveNix.Cag.Core.Agent;
 using AlveNix.Cag.Core.Agent.ExtensionPoints;
 using AlveNix.Cag.Core.Util;
@@ -114,14 +113,13 @@ namespace UnitTests
         [Fact]
         public void ArpTableListsResolvedNeighboursOnly()
         {
-            // a datagram to an unused on-link address leaves an unresolved, (incomplete) entry
-            var address = NetworkInterface.GetAllNetworkInterfaces()
-                .Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
-                .SelectMany(n => n.GetIPProperties().UnicastAddresses).First(a => a.Address.AddressFamily == AddressFamily.InterNetwork).Address.GetAddressBytes();
+            // an unresolved entry for an unused on-link address, added without sending anything: (incomplete)
+            var nic = NetworkInterface.GetAllNetworkInterfaces()
+                .First(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback);
+            var address = nic.GetIPProperties().UnicastAddresses.First(a => a.Address.AddressFamily == AddressFamily.InterNetwork).Address.GetAddressBytes();
             address[3] = 253;
-            using (var udp = new UdpClient())
-                udp.Send(new byte[1], 1, new IPEndPoint(new IPAddress(address), 9));
-            Thread.Sleep(200);
+            var neighbour = string.Format("{0} dev {1}", new IPAddress(address), nic.Name);
+            Process.Start("ip", "neigh replace " + neighbour + " nud failed").WaitForExit();
 
             var entries = new ArpTable().GetEntries();
 
@@ -129,6 +127,7 @@ namespace UnitTests
             Assert.Contains(rows, r => r[0] == new IPAddress(address).ToString() && r[2] == "0x0");
             Assert.Equal(rows.Where(r => r[2] != "0x0").Select(r => r[0] + " " + r[3]),
                 entries.Select(e => e.Address + " " + string.Join(":", e.MacAddress.Split(':').Select(o => o.PadLeft(2, '0')))));
+            Process.Start("ip", "neigh del " + neighbour).WaitForExit();
         }
 
         [Fact]
