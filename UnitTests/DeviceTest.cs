@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Mono.Unix.Native;
 using Xunit;
 
 // The tests share one device (CAG_ROOT and its state files), so they run one at a time.
@@ -24,6 +25,15 @@ namespace UnitTests
         protected static string DevicePath(string name)
         {
             return Path.Combine(CagRoot, "device", name);
+        }
+
+        /// <summary>
+        /// The file's permission bits, set-user-ID and the like included.
+        /// </summary>
+        protected static FilePermissions Mode(string path)
+        {
+            Syscall.stat(path, out var stat);
+            return stat.st_mode & FilePermissions.ALLPERMS;
         }
 
         protected static void WriteDevice(string name, string content)

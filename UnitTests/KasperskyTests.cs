@@ -6,6 +6,7 @@ using AlveNix.Cag.Core.Agent.EndpointSecurity;
 using AlveNix.Cag.Core.Agent.EndpointSecurity.ExtensionModel;
 using AlveNix.Cag.Core.Agent.EndpointSecurity.Params;
 using MacAgent.EndpointSecurity;
+using Mono.Unix.Native;
 using Xunit;
 
 namespace UnitTests
@@ -80,6 +81,7 @@ namespace UnitTests
 
             Assert.Equal(InstallReturnCode.Success, installer.UninstallSecuritySofware(options).ReturnCode);
             Assert.Equal(expected, File.ReadAllText(ran).Trim());
+            Assert.Equal(FilePermissions.S_IRWXU, Mode(Path.Combine(installer.SoftwareUninstallerPath, "UninstallScript")));
         }
 
         [Fact]

@@ -5,6 +5,7 @@ using AlveNix.Cag.Core.Agent.EndpointSecurity;
 using AlveNix.Cag.Core.Agent.EndpointSecurity.Params;
 using AlveNix.Cag.Core.Agent.EndpointSecurity.Webroot;
 using MacAgent.EndpointSecurity.Webroot;
+using Mono.Unix.Native;
 using Xunit;
 
 namespace UnitTests
@@ -89,6 +90,8 @@ namespace UnitTests
             Assert.Equal("dmg", File.ReadAllText(Path.Combine(folder, EndpointSecurityConsts.Webroot.InstallerName)));
             Assert.Equal(new[] { "Mounting package ...", "Copying Webroot into Application folder ...", "Installing Webroot ...", "Unmounting package ...", "Done" },
                 File.ReadAllLines(Path.Combine(folder, "cag_webroot_install.log")));
+            // the script holds the product key: for the agent's user alone
+            Assert.Equal(FilePermissions.S_IRWXU, Mode(Path.Combine(_temp, "Uninstaller", "install.sh")));
         }
 
         [Theory]
@@ -119,6 +122,7 @@ namespace UnitTests
 
             Assert.False(Directory.Exists(App) || File.Exists(_plist) || File.Exists(_json));
             Assert.Contains("-9 Webroot SecureAnywhere", File.ReadAllText(DevicePath("killall")));
+            Assert.Equal(FilePermissions.S_IRWXU, Mode(Path.Combine(_temp, "Uninstaller", "uninstall.sh")));
         }
 
         [Fact]

@@ -128,7 +128,7 @@ namespace MacAgent.EndpointSecurity
                 Logger.Info("AES - Uninstall Kaspersky Endpoint Security [Timeout={0}]", timeout);
 
                 var uninstaller = Path.Combine(SoftwareUninstallerPath, "UninstallScript");
-                chmod(uninstaller, FilePermissions.ALLPERMS);
+                chmod(uninstaller, FilePermissions.S_IRWXU);
 
                 var info = new ProcessInfo(uninstaller) { TimeOut = (int)timeout.TotalMilliseconds };
                 var result = new ProcessExecutor().Execute(info);

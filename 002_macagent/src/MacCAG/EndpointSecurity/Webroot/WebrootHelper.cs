@@ -67,7 +67,7 @@ namespace MacAgent.EndpointSecurity.Webroot
                 try
                 {
                     data = JsonConvert.DeserializeObject<WebrootAgentData>(File.ReadAllText(path));
-                    return true;
+                    return data != null;
                 }
                 catch (Exception exc)
                 {

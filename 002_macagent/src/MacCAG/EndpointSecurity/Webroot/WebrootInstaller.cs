@@ -214,7 +214,7 @@ namespace MacAgent.EndpointSecurity.Webroot
                 File.WriteAllText(installPath, GenerateInstallScript(wrOptions));
 
                 // Make script executable.
-                Syscall.chmod(installPath, FilePermissions.ALLPERMS);
+                Syscall.chmod(installPath, FilePermissions.S_IRWXU);
 
                 var startInfo = new ProcessStartInfo("/bin/sh", installPath);
                 startInfo.WorkingDirectory = this.SoftwareInstallerPath;
@@ -229,11 +229,13 @@ namespace MacAgent.EndpointSecurity.Webroot
                         return new InstallResult { ReturnCode = InstallReturnCode.RunInstallationError, ProcessStdOut = "Unable to start installation process." };
                     }
 
+                    var stdOut = process.StandardOutput.ReadToEndAsync();
+                    var stdErr = process.StandardError.ReadToEndAsync();
                     if (!process.WaitForExit((int)TimeSpan.FromMinutes(15).TotalMilliseconds))
                     {
                         process.Kill();
                         return process.WaitForExit(1000)
-                            ? new InstallResult { ReturnCode = InstallReturnCode.RunInstallationError, ExitCode = process.ExitCode, ProcessStdOut = process.StandardOutput.ReadToEnd(), ProcessStdErr = process.StandardError.ReadToEnd() }
+                            ? new InstallResult { ReturnCode = InstallReturnCode.RunInstallationError, ExitCode = process.ExitCode, ProcessStdOut = stdOut.Result, ProcessStdErr = stdErr.Result }
                             : new InstallResult { ReturnCode = InstallReturnCode.RunInstallationError, ProcessStdOut = "Process has exited with timeout." };
                     }
                 }
@@ -264,7 +266,7 @@ namespace MacAgent.EndpointSecurity.Webroot
                 string command = GenerateUninstallScript();
                 FileUtil.SilentDelete(uninstallPath);
                 File.WriteAllText(uninstallPath, command);
-                Syscall.chmod(uninstallPath, FilePermissions.ALLPERMS);
+                Syscall.chmod(uninstallPath, FilePermissions.S_IRWXU);
 
                 var executor = new ProcessExecutor();
                 var startInfo = new ProcessInfo(uninstallPath) { TimeOut = (int)TimeSpan.FromMinutes(15).TotalMilliseconds };
