@@ -22,7 +22,7 @@ namespace UnitTests
         /// <summary>
         /// Serves AgentSetup.zip (AgentSetup/CAG.pkg) under a file:// URL and deploys it as the host does.
         /// </summary>
-        private static DeploymentWorkflow Deploy(string user, string password)
+        private static DeploymentWorkflow Deploy(string user, string password, bool withPackage = true)
         {
             var server = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             try
@@ -30,7 +30,7 @@ namespace UnitTests
                 var factory = new MacAgentDeployComponentsFactory();
                 var repository = factory.CreateAgentRepository();
                 Directory.CreateDirectory(Path.Combine(server, "AgentSetup"));
-                File.WriteAllText(Path.Combine(server, "AgentSetup", "CAG.pkg"), "agent package");
+                File.WriteAllText(Path.Combine(server, "AgentSetup", withPackage ? "CAG.pkg" : "README"), "agent package");
                 var zip = Path.Combine(server, repository.InstallerUrlSuffix);
                 Directory.CreateDirectory(Path.GetDirectoryName(zip));
                 using (var process = Process.Start(new ProcessStartInfo("zip", "-qr AgentSetup.zip AgentSetup") { WorkingDirectory = server, UseShellExecute = false }))
@@ -76,6 +76,27 @@ namespace UnitTests
             var e = Assert.ThrowsAny<Exception>(() => Deploy(user, password));
 
             Assert.IsType(expected, e);
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void FailedDeploymentThrowsAndRemovesTheTemporaryFolder(bool readOnlyHome)
+        {
+            // a read-only home refuses the upload; without CAG.pkg the installer fails
+            var home = new UnixUserInfo(MacUser).HomeDirectory;
+            if (readOnlyHome)
+                Process.Start("chmod", "a-w " + home).WaitForExit();
+            try
+            {
+                Assert.IsType<DeployException>(Assert.ThrowsAny<Exception>(() => Deploy(MacUser, MacPassword, readOnlyHome)));
+            }
+            finally
+            {
+                Process.Start("chmod", "u+w " + home).WaitForExit();
+            }
+
+            Assert.DoesNotContain(Directory.GetDirectories(home), d => Guid.TryParse(Path.GetFileName(d), out _));
         }
     }
 }

@@ -74,6 +74,7 @@ namespace MacAgent.Deployment
                 PlatformLog(
                     "Password authentication failed. Will try with \"keyboard interactive\" authentication");
 
+                sshClient?.Dispose();
                 sshClient = null;
                 sftpClient = null;
             }
@@ -84,6 +85,7 @@ namespace MacAgent.Deployment
                 PlatformLog(
                     "Could not connect using password authentication. Will try with \"keyboard interactive\" authentication");
 
+                sshClient?.Dispose();
                 sshClient = null;
                 sftpClient = null;
             }
@@ -105,6 +107,7 @@ namespace MacAgent.Deployment
                     Logger.Warn("Keyboard interactive authentication failed.");
                     PlatformLog("Keyboard interactive authentication failed.");
 
+                    sshClient.Dispose();
                     sshClient = null;
                     sftpClient = null;
                     throw new DeployAccessDeniedException("Keyboard interactive authentication failed.", e);
@@ -113,9 +116,11 @@ namespace MacAgent.Deployment
                 {
                     Logger.Warn("Could not connect using \"keyboard interactive\" authentication.");
                     PlatformLog("Could not connect using \"keyboard interactive\" authentication.");
+                    sshClient.Dispose();
                     throw new DeployAccessDeniedException("Error connecting using keyboard interactive authenticaiton.", e);
                 }
 
+            string tmpDir = null;
             try
             {
                 var unameCommand = sshClient.CreateCommand("uname");
@@ -138,7 +143,7 @@ namespace MacAgent.Deployment
                 Logger.Debug("Current remote directory is {0}", currentWorkingDirectory.FullName);
 
                 // TMP directory is <current remote directory>/<guid>
-                var tmpDir = Path.Combine(currentWorkingDirectory.FullName, System.Guid.NewGuid().ToString());
+                tmpDir = Path.Combine(currentWorkingDirectory.FullName, System.Guid.NewGuid().ToString());
 
                 Logger.Info("Creating temporary directory");
                 PlatformLog("Creating temporary directory");
@@ -152,8 +157,8 @@ namespace MacAgent.Deployment
                 Logger.Info("Uploading agentinstall to the remote host");
                 PlatformLog("Uploading agentinstall to the remote host");
 
-                var sourceStream = System.IO.File.OpenRead(Context.Executable.Filename);
-                sftpClient.UploadFile(sourceStream, remoteSetupZip);
+                using (var sourceStream = System.IO.File.OpenRead(Context.Executable.Filename))
+                    sftpClient.UploadFile(sourceStream, remoteSetupZip);
 
                 Logger.Info("Creating helper script");
                 PlatformLog("Creating helper script");
@@ -164,7 +169,7 @@ namespace MacAgent.Deployment
                 scriptData.AppendLine("cd `dirname \"$0\"`");
                 scriptData.AppendLine("unzip AgentSetup.zip");
                 scriptData.AppendLine("cd AgentSetup");
-                scriptData.AppendFormat("sudo -S installer -pkg CAG.pkg -target LocalSystem < \"$1\"");
+                scriptData.AppendFormat("sudo -S installer -pkg CAG.pkg -target LocalSystem < \"$1\" || exit 1");
                 // script takes the path of the file holding the password as first param
                 scriptData.AppendLine();
                 scriptData.AppendLine("echo 'All done'");
@@ -208,28 +213,34 @@ namespace MacAgent.Deployment
                 {
                     Logger.Info("Helper script returned - {0}", unameCommand.ExitStatus);
                     PlatformLog("Helper script returned - {0}", unameCommand.ExitStatus);
+                    DeployException.Throw("Helper script returned - {0}", unameCommand.ExitStatus);
                 }
-
-                Logger.Info("Deleting temporary directory");
-                PlatformLog("Deleting temporary directory");
-                Logger.Debug("Deleting '{0}'", tmpDir);
-                unameCommand = sshClient.RunCommand(string.Format("rm -fR '{0}'", tmpDir));
-
-                Logger.Debug("'{0}' exited with code {1} and output '{2}'", unameCommand.CommandText,
-                             unameCommand.ExitStatus, new StreamReader(unameCommand.OutputStream).ReadToEnd());
             }
-            catch (SftpPermissionDeniedException)
+            catch (SftpPermissionDeniedException e)
             {
                 Logger.Warn("Could not copy agent installer binary onto remote device. Permission denied");
                 PlatformLog("Could not copy agent installer binary onto remote device. Permission denied");
+                throw new DeployException("Could not copy agent installer binary onto remote device. Permission denied", e);
             }
             catch (SshException e)
             {
                 Logger.Warn("General SSH exception - {0}", e.Message);
                 PlatformLog("General SSH exception - {0}", e.Message);
+                throw new DeployException("General SSH exception - " + e.Message, e);
             }
             finally
             {
+                if (tmpDir != null && sshClient.IsConnected)
+                {
+                    Logger.Info("Deleting temporary directory");
+                    PlatformLog("Deleting temporary directory");
+                    Logger.Debug("Deleting '{0}'", tmpDir);
+                    var rmCommand = sshClient.RunCommand(string.Format("rm -fR '{0}'", tmpDir));
+
+                    Logger.Debug("'{0}' exited with code {1} and output '{2}'", rmCommand.CommandText,
+                                 rmCommand.ExitStatus, new StreamReader(rmCommand.OutputStream).ReadToEnd());
+                }
+
                 sftpClient.Disconnect();
                 sftpClient.Dispose();
 
