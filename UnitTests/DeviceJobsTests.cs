@@ -70,14 +70,21 @@ namespace UnitTests
         public void DiskMonitorMeasuresFreeSpace(DiskSearchCondition condition, DiskMeasurementType measure)
         {
             var data = new DiskPerformanceResourceMonitorData { Disks = new[] { "/", "/dev/shm" }, SearchCondition = condition, MeasureType = measure };
-            var alert = (DiskPerformanceResourceMonitorAlert)Run(new ResourceMonitor(), data);
+            var monitor = new ResourceMonitor { MonitorData = data };
+            monitor.Initialize(new Hashtable { ["MonitorData"] = data });
+            monitor.Execute();
 
-            var drives = condition == DiskSearchCondition.All ? DriveInfo.GetDrives().Where(d => d.IsReady).ToArray() : new[] { new DriveInfo(alert.InstanceName) };
-            Assert.Contains(alert.InstanceName, condition == DiskSearchCondition.All ? new[] { "" } : data.Disks);
-            double free = drives.Sum(d => d.AvailableFreeSpace);
-            // the host's free-space unit is megabytes / 1024
-            var expected = measure == DiskMeasurementType.FreeMegabytes ? free / 1024 / 1024 / 1024 : free * 100 / drives.Sum(d => d.TotalSize);
-            Assert.InRange(alert.Sample, expected * 0.99 - 0.01, expected * 1.01 + 0.01);
+            // an alert a disk: the specific one, each non-specific one, or all of them together
+            var alerts = monitor.AlertsQueue.Cast<DiskPerformanceResourceMonitorAlert>().ToList();
+            Assert.Equal(condition == DiskSearchCondition.All ? new[] { "" } : data.Disks.Take(condition == DiskSearchCondition.Specific ? 1 : 2), alerts.Select(a => a.InstanceName));
+            foreach (var alert in alerts)
+            {
+                var drives = condition == DiskSearchCondition.All ? DriveInfo.GetDrives().Where(d => d.IsReady).ToArray() : new[] { new DriveInfo(alert.InstanceName) };
+                double free = drives.Sum(d => d.AvailableFreeSpace);
+                // the host's free-space unit is megabytes / 1024
+                var expected = measure == DiskMeasurementType.FreeMegabytes ? free / 1024 / 1024 / 1024 : free * 100 / drives.Sum(d => d.TotalSize);
+                Assert.InRange(alert.Sample, expected * 0.99 - 0.01, expected * 1.01 + 0.01);
+            }
         }
 
         [Theory]

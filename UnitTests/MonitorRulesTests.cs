@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using AlveNix.Cag.Core.Agent;
+using AlveNix.Cag.Core.Agent.Monitoring;
 using AlveNix.Cag.Core.Util;
 using MacAgent.Monitoring;
 using MacAgent.SystemProfiler;
@@ -47,6 +49,22 @@ namespace UnitTests
             Assert.Equal(ram, info.RamUsage);
         }
 
+        [Fact]
+        public void TopDecimalsAreReadWithAPointInAnyCulture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(4.5f, TopHeadersInfo.ParseFromText(new List<string> { "CPU usage: 3.00% user, 1.50% sys, 95.50% idle" }).CpuUsage, 3);
+                Assert.Equal(12.5f, TopProcessInfo.ParseFromString("PID  COMMAND  %CPU  TIME      #TH  VPRVT  VSIZE", "42   yes      12.5  00:01.20  1    12M    40M").CpuUsage);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        }
+
         [Theory]
         [InlineData(ResourceUsageType.CPU)]
         [InlineData(ResourceUsageType.Memory)]
@@ -69,23 +87,42 @@ namespace UnitTests
             Assert.Equal(AlertStatus.Resolved, Assert.Single(monitor.AlertsQueue).AlertStatus);
         }
 
-        [Fact]
-        public void DiskMonitorAlertsUnderThresholdAndResolvesAboveIt()
+        [Theory]
+        [InlineData("/", DiskSearchCondition.Specific)]
+        [InlineData("System", DiskSearchCondition.Specific)]
+        [InlineData("/", DiskSearchCondition.NonSpecific)]
+        public void DiskMonitorAlertsUnderThresholdAndResolvesAboveIt(string disk, DiskSearchCondition condition)
         {
             var data = new DiskPerformanceResourceMonitorData
             {
-                Disks = new[] { "/" },
-                SearchCondition = DiskSearchCondition.Specific,
+                Disks = new[] { disk },
+                SearchCondition = condition,
                 MeasureType = DiskMeasurementType.PercentageFreeDiskSpace,
                 RespondOnThresholdOnly = true,
                 ThreshHold = 101
             };
             var monitor = new ResourceMonitor();
-            Assert.Equal(AlertStatus.Active, DeviceJobsTests.Run(monitor, data).AlertStatus);
+            var alert = (DiskPerformanceResourceMonitorAlert)DeviceJobsTests.Run(monitor, data);
+            Assert.Equal(("/", AlertStatus.Active), (alert.InstanceName, alert.AlertStatus));
 
             data.ThreshHold = 0;
             monitor.Execute();
             Assert.Equal(AlertStatus.Resolved, Assert.Single(monitor.AlertsQueue).AlertStatus);
+        }
+
+        [Fact]
+        public void DiskMonitorCountsTheFailSamplesOfEachDisk()
+        {
+            // a full disk and an empty one: only the full one is under 50 % free, and alerts at its second fail sample
+            var data = new DiskPerformanceResourceMonitorData { Disks = new string[0], SearchCondition = DiskSearchCondition.NonSpecific, RespondOnThresholdOnly = true, ThreshHold = 50, FailSampleCount = 1 };
+            var monitor = new ResourceMonitor { MonitorData = data };
+            monitor.ResourceCounters.Add(new OSXDiskResourceCounter("full", disk => 0f, COUNTER_OPERAND.GREATER_THAN));
+            monitor.ResourceCounters.Add(new OSXDiskResourceCounter("empty", disk => 100f, COUNTER_OPERAND.GREATER_THAN));
+
+            monitor.Execute();
+            Assert.Empty(monitor.AlertsQueue);
+            monitor.Execute();
+            Assert.Equal(0f, ((ResourceMonitorAlert)Assert.Single(monitor.AlertsQueue)).Sample);
         }
 
         [Theory]

@@ -22,6 +22,7 @@ namespace MacAgent.Monitoring
 		private const string ProcessorTimeCounterName = "% Processor Time";
 		private const string MemoryUsedPhysicalCounterName = "% Used Physical";
 		private int _failedCount;
+		private Dictionary<IResourceCounter, int> _failedCounts = new Dictionary<IResourceCounter, int>();
 		private Dictionary<string, int> _instanceProcessId = new Dictionary<string, int>();
 		private bool _disposed;
 		private Monitor<ResourceMonitorData, ResourceMonitorAlert> behindmonitor;
@@ -94,7 +95,7 @@ namespace MacAgent.Monitoring
 				{
 					case DiskSearchCondition.Specific:
 						var disk = disks[0].Equals("System", StringComparison.CurrentCultureIgnoreCase)
-							? System.IO.Path.GetPathRoot(System.Environment.SystemDirectory)[0].ToString() + System.IO.Path.VolumeSeparatorChar
+							? "/"
 							: disks[0];
 						switch (diskData.MeasureType)
 						{
@@ -165,7 +166,7 @@ namespace MacAgent.Monitoring
 										"LogicalDisk",
 										"% Free Space",
 										diskcfg,
-										COUNTER_OPERAND.LESS_THAN)
+										COUNTER_OPERAND.GREATER_THAN)
 									);
 									break;
 								case DiskMeasurementType.FreeMegabytes:
@@ -253,8 +254,11 @@ namespace MacAgent.Monitoring
 			else
 			{
 				IDictionary<IResourceCounter, bool> counterStates = new Dictionary<IResourceCounter, bool>();
+				if (!MonitorData.RespondOnThresholdOnly)
+					AlertsQueue.Clear();
 				foreach (var counter in _resourceCounters)
 				{
+					_failedCounts.TryGetValue(counter, out _failedCount);
 					var value = 0.0f;
 					try
 					{
@@ -337,7 +341,6 @@ namespace MacAgent.Monitoring
 							}
 						}
 
-						AlertsQueue.Clear();
 						AlertsQueue.Add(alert);
 						continue;
 					}
@@ -436,6 +439,7 @@ namespace MacAgent.Monitoring
 					{
 						_failedCount = (MonitorData.FailSampleCount == 0) ? 0 : 1;
 					}
+					_failedCounts[counter] = _failedCount;
 				}
 
 				if (MonitorData.RespondOnThresholdOnly && (AlertCount == 1))
@@ -447,13 +451,13 @@ namespace MacAgent.Monitoring
 						{
 							alert.AlertStatus = AlertStatus.Resolved;
 							alert.Sample = (_resourceCounters.Count == 1) ? _resourceCounters.First().LastSample : alert.Sample;
-							_failedCount = 0;
+							_failedCounts.Clear();
 							Logger.Info("{0}", alert);
 						}
 					}
 				}
 
-				if ((AlertCount == 1) && (_failedCount == 0))
+				if ((AlertCount == 1) && _failedCounts.Values.All(c => c == 0))
 				{
 					ResourceMonitorAlert alert = (ResourceMonitorAlert)AlertsQueue.First();
 					if ((alert.AlertStatus != AlertStatus.Resolved) && (MonitorData.AutoResolveMinutes > 0))
@@ -461,7 +465,7 @@ namespace MacAgent.Monitoring
 						if ((DateTime.UtcNow - alert.TimeTaken).TotalMinutes > MonitorData.AutoResolveMinutes)
 						{
 							alert.AlertStatus = AlertStatus.Resolved;
-							_failedCount = 0;
+							_failedCounts.Clear();
 							Logger.Info("{0}", alert);
 						}
 					}
@@ -498,6 +502,7 @@ namespace MacAgent.Monitoring
 				foreach(var counter in _resourceCounters) counter.Dispose();
 
 			_resourceCounters.Clear();
+			_failedCounts.Clear();
 		}
 	}
 }

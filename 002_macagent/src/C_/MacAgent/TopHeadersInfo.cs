@@ -1,5 +1,6 @@
 using AlveNix.Cag.Core.Agent.Monitoring;
 using System;
+using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Collections.Generic;
 
@@ -24,7 +25,7 @@ namespace MacAgent.Monitoring
 					Match m = Regex.Match(parts[1], pattern);
 					if (m.Success)
 					{
-						thi.CpuUsage = 100.0f - float.Parse(m.Groups[1].Value);
+						thi.CpuUsage = 100.0f - float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
 					}
 				}
 				else if (parts[0].Trim() == "PhysMem")

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 namespace MacAgent.Monitoring
 {
 	public class TopProcessInfo
@@ -37,7 +38,7 @@ namespace MacAgent.Monitoring
 			string pidString = procstr.Substring(pidIndex, pidLength).Trim(new[] { ' ', '\t', '\n', '\r', '-', '+', '*' });
 			tpi.PID = int.Parse(pidString);
 			tpi.Command = procstr.Substring(commandIndex, commandLength).Trim();
-			tpi.CpuUsage = float.Parse(procstr.Substring(cpuIndex, cpuLength).Trim());
+			tpi.CpuUsage = float.Parse(procstr.Substring(cpuIndex, cpuLength).Trim(), CultureInfo.InvariantCulture);
 			var vprvStr = procstr.Substring(vprvtIndex, vprvtLength).Trim(new[] { ' ', '\t', '\n', '\r', '+', '-' });
 			Logger.Debug("TopProcessInfo VPrvtStr='{0}'", vprvStr);
 			string vsizeUnit = vprvStr.Substring(vprvStr.Length - 1, 1);

@@ -81,11 +81,11 @@ namespace MacAgent.Monitoring
                             if (this._countername == PercentFreeCounter)
                             {
                                 // catch div by zero
-                                if (d.TotalSize == 0L || d.AvailableFreeSpace == 0L)
+                                if (d.TotalSize == 0L)
                                     return -1f;
                                 // ok to do a non agregate calc for a single instance
-                                // get percent used
-                                // usage = total-available/total*100
+                                // get percent free
+                                // free = available/total*100
                                 return ((float)d.AvailableFreeSpace / (float)d.TotalSize) * 100;
                             }
                             if (this._countername == MegabytesFreeCounter)
