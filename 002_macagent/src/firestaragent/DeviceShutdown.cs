@@ -61,8 +61,7 @@ namespace MacAgent
 
             try
             {
-                processExecutor.Execute(processInfo);
-                return true;
+                return !processExecutor.Execute(processInfo).Failed;
             }
             catch (Exception e)
             {
@@ -84,8 +83,7 @@ namespace MacAgent
 
             try
             {
-                processExecutor.Execute(processInfo);
-                return true;
+                return !processExecutor.Execute(processInfo).Failed;
             }
             catch (Exception e)
             {
@@ -107,8 +105,7 @@ namespace MacAgent
 
             try
             {
-                processExecutor.Execute(processInfo);
-                return true;
+                return !processExecutor.Execute(processInfo).Failed;
             }
             catch (Exception e)
             {

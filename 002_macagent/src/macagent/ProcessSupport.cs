@@ -45,6 +45,7 @@ namespace MacAgent
 
                 p.Start();
                 p.WaitForExit();
+                p.Dispose();
 
                 return;
             }
@@ -60,16 +61,16 @@ namespace MacAgent
         public IEnumerable<ProcessInfoData> GetAllProcesses()
         {
             var processList = new List<ProcessInfoData>();
-            try
+            foreach (Process p in Process.GetProcesses())
             {
-                foreach (Process p in Process.GetProcesses())
+                try
                 {
                     processList.Add(new ProcessInfoData(p.Id, p.ProcessName, p.MainModule.FileName));
                 }
-            }
-            catch (Exception ex)
-            {
-                Logger.Debug(CultureInfo.InvariantCulture, "GetAllProcesses failed. Exception: {0}", ex);
+                catch (Exception ex)
+                {
+                    Logger.Debug(CultureInfo.InvariantCulture, "GetAllProcesses failed. Exception: {0}", ex);
+                }
             }
             return processList;
         }
