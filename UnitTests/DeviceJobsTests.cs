@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -24,12 +25,17 @@ namespace UnitTests
     /// </summary>
     public class DeviceJobsTests : DeviceTest
     {
-        internal static ResourceMonitorAlert Run(Monitor<ResourceMonitorData, ResourceMonitorAlert> monitor, ResourceMonitorData data)
+        private static IEnumerable<MonitorAlert> Alerts(Monitor<ResourceMonitorData, ResourceMonitorAlert> monitor, ResourceMonitorData data)
         {
             monitor.MonitorData = data;
             monitor.Initialize(new Hashtable { ["MonitorData"] = data });
             monitor.Execute();
-            return (ResourceMonitorAlert)Assert.Single(monitor.AlertsQueue);
+            return monitor.AlertsQueue;
+        }
+
+        internal static ResourceMonitorAlert Run(Monitor<ResourceMonitorData, ResourceMonitorAlert> monitor, ResourceMonitorData data)
+        {
+            return (ResourceMonitorAlert)Assert.Single(Alerts(monitor, data));
         }
 
         private static float Usage(ResourceUsageType type, string process)
@@ -70,12 +76,9 @@ namespace UnitTests
         public void DiskMonitorMeasuresFreeSpace(DiskSearchCondition condition, DiskMeasurementType measure)
         {
             var data = new DiskPerformanceResourceMonitorData { Disks = new[] { "/", "/dev/shm" }, SearchCondition = condition, MeasureType = measure };
-            var monitor = new ResourceMonitor { MonitorData = data };
-            monitor.Initialize(new Hashtable { ["MonitorData"] = data });
-            monitor.Execute();
 
             // an alert a disk: the specific one, each non-specific one, or all of them together
-            var alerts = monitor.AlertsQueue.Cast<DiskPerformanceResourceMonitorAlert>().ToList();
+            var alerts = Alerts(new ResourceMonitor(), data).Cast<DiskPerformanceResourceMonitorAlert>().ToList();
             Assert.Equal(condition == DiskSearchCondition.All ? new[] { "" } : data.Disks.Take(condition == DiskSearchCondition.Specific ? 1 : 2), alerts.Select(a => a.InstanceName));
             foreach (var alert in alerts)
             {
