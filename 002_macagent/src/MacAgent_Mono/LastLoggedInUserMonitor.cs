@@ -43,7 +43,7 @@ namespace MacAgent_Mono
 
         public override string ToString()
         {
-            return string.Format("LastLoggedInUserMonitor");
+            return "LastLoggedInUserMonitor";
         }
     }
 }

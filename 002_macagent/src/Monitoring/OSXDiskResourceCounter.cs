@@ -66,7 +66,7 @@ namespace MacAgent.Monitoring
 
                         if (this._countername == PercentFreeCounter)
                         {
-                            return ((float)totalFreeSpace / (float)totalDriveSpace) * 100;
+                            return ((float)totalFreeSpace / totalDriveSpace) * 100;
                         }
                         if (this._countername == MegabytesFreeCounter)
                         {
@@ -86,7 +86,7 @@ namespace MacAgent.Monitoring
                                 // ok to do a non agregate calc for a single instance
                                 // get percent free
                                 // free = available/total*100
-                                return ((float)d.AvailableFreeSpace / (float)d.TotalSize) * 100;
+                                return ((float)d.AvailableFreeSpace / d.TotalSize) * 100;
                             }
                             if (this._countername == MegabytesFreeCounter)
                             {

@@ -49,7 +49,7 @@ namespace MacAgent.Monitoring
 							mult = 1000000000;
 						}
 
-						thi.MemoryUsage = ((float)val * (float)mult);
+						thi.MemoryUsage = ((float)val * mult);
 					}
 				}
 			}
