@@ -174,17 +174,15 @@ namespace MacAgent.Deployment
                 scriptData.AppendLine();
                 scriptData.AppendLine("echo 'All done'");
 
-                var cmdText = scriptData.ToString();
+                var scriptStream = new MemoryStream();
 
-                var sr = new MemoryStream();
+                var scriptWriter = new StreamWriter(scriptStream) {AutoFlush = true};
+                scriptWriter.Write(scriptData.ToString());
 
-                var sw = new StreamWriter(sr) {AutoFlush = true};
-                sw.Write(cmdText);
+                scriptStream.Flush();
+                scriptStream.Seek(0, SeekOrigin.Begin);
 
-                sr.Flush();
-                sr.Seek(0, SeekOrigin.Begin);
-
-                sftpClient.UploadFile(sr, Path.Combine(tmpDir, "installagent.sh"));
+                sftpClient.UploadFile(scriptStream, Path.Combine(tmpDir, "installagent.sh"));
 
                 var remotePasswordFile = Path.Combine(tmpDir, "installagent.pwd");
                 var pwdStream = new MemoryStream();
@@ -197,12 +195,12 @@ namespace MacAgent.Deployment
 
                 Logger.Info("Running installer via helper script");
                 PlatformLog("Running installer via helper script");
-                unameCommand = sshClient.RunCommand(string.Format("sh '{0}' '{1}'", EscapeSingleQuoted(Path.Combine(tmpDir, "installagent.sh")), EscapeSingleQuoted(remotePasswordFile)));
+                var installCommand = sshClient.RunCommand(string.Format("sh '{0}' '{1}'", EscapeSingleQuoted(Path.Combine(tmpDir, "installagent.sh")), EscapeSingleQuoted(remotePasswordFile)));
 
-                Logger.Debug("'{0}' exited with code {1} and output '{2}'", unameCommand.CommandText,
-                             unameCommand.ExitStatus, new StreamReader(unameCommand.OutputStream).ReadToEnd());
+                Logger.Debug("'{0}' exited with code {1} and output '{2}'", installCommand.CommandText,
+                             installCommand.ExitStatus, new StreamReader(installCommand.OutputStream).ReadToEnd());
 
-                if (unameCommand.ExitStatus == 0)
+                if (installCommand.ExitStatus == 0)
                 {
                     Logger.Info("Agent installed successfully");
                     PlatformLog("Agent installed successfully");
@@ -211,9 +209,9 @@ namespace MacAgent.Deployment
                 }
                 else
                 {
-                    Logger.Info("Helper script returned - {0}", unameCommand.ExitStatus);
-                    PlatformLog("Helper script returned - {0}", unameCommand.ExitStatus);
-                    DeployException.Throw("Helper script returned - {0}", unameCommand.ExitStatus);
+                    Logger.Info("Helper script returned - {0}", installCommand.ExitStatus);
+                    PlatformLog("Helper script returned - {0}", installCommand.ExitStatus);
+                    DeployException.Throw("Helper script returned - {0}", installCommand.ExitStatus);
                 }
             }
             catch (SftpPermissionDeniedException e)

@@ -31,8 +31,8 @@ namespace MacAgent.EndpointSecurity
             var filePath = PathUtil.FindOnPath("kav") ? "kav" : string.Empty;
             if (!string.IsNullOrEmpty(filePath)) return filePath;
 
-            var searchp = new[] { "/bin", "/sbin", "/usr/bin", "/usr/sbin", "/usr/local/bin", "/usr/local/sbin" };
-            foreach (var p in searchp)
+            var searchPaths = new[] { "/bin", "/sbin", "/usr/bin", "/usr/sbin", "/usr/local/bin", "/usr/local/sbin" };
+            foreach (var p in searchPaths)
             {
                 filePath = System.IO.Path.Combine(p, "kav");
                 if (System.IO.File.Exists(filePath)) return filePath;

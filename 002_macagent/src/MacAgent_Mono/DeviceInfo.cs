@@ -12,13 +12,13 @@ namespace MacAgent_Mono
         /// /usr/sbin/sysctl -n kern.boottime
         /// </summary>
         private const string sysctlpath = "/usr/sbin/sysctl";
-        private const string uptimeargs = "-n kern.boottime";
+        private const string boottimeargs = "-n kern.boottime";
 
         public TimeSpan LastReboot
         {
             get
             {
-                var pinfo = new ProcessInfo(sysctlpath, uptimeargs);
+                var pinfo = new ProcessInfo(sysctlpath, boottimeargs);
                 var exec = new ProcessExecutor();
                 var result = exec.Execute(pinfo);
                 if (result.Failed)
@@ -32,9 +32,9 @@ namespace MacAgent_Mono
                  */
                 int startindex = stdout.IndexOf("sec = ") + 6;
                 int endindex = stdout.IndexOf(", usec = ");
-                int uptime = Int32.Parse(stdout.Substring(startindex, endindex - startindex));
+                int bootTime = Int32.Parse(stdout.Substring(startindex, endindex - startindex));
                 var start = new DateTime(1970, 1, 1, 0, 0, 0);
-                return (DateTime.UtcNow - start).Subtract(new TimeSpan(0, 0, 0, uptime));
+                return (DateTime.UtcNow - start).Subtract(new TimeSpan(0, 0, 0, bootTime));
             }
         }
 

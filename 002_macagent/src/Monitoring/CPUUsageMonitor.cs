@@ -30,19 +30,19 @@ namespace MacAgent.Monitoring
 
         private MonitorSchedule DoMonitor()
         {
-            float Result;
-            OSXTopRunnerAndParser xuRunnerAndParser = new OSXTopRunnerAndParser();
+            float result;
+            OSXTopRunnerAndParser topRunnerAndParser = new OSXTopRunnerAndParser();
 
             if (!forprocess)
-                Result = xuRunnerAndParser.GetSystemInfo().CpuUsage;
+                result = topRunnerAndParser.GetSystemInfo().CpuUsage;
             else {
-                 Result = xuRunnerAndParser.GetProcessInfo(command).CpuUsage;
+                 result = topRunnerAndParser.GetProcessInfo(command).CpuUsage;
             }
 
             //threshold
             if (MonitorData.RespondOnThresholdOnly)
             {
-                if (Result > MonitorData.ThreshHold)
+                if (result > MonitorData.ThreshHold)
                     _failedCount++;
                 else if (_failedCount > 0)
                     _failedCount--;
@@ -54,7 +54,7 @@ namespace MacAgent.Monitoring
                 var alert = new PerformanceResourceMonitorAlert(MonitorData.InstanceID, DateTime.UtcNow, MonitorSchedule.WillBeResumed,
                                                                 MonitorData.Severity, MonitorData.Response != null && MonitorData.Response.CreatesTicket,
                                                                 MonitorData.Response != null && MonitorData.Response.SendsEmails, MonitorData.AutoResolveMinutes,
-                                                                MonitorData.ThreshHold, MonitorData.UsageType, Result);
+                                                                MonitorData.ThreshHold, MonitorData.UsageType, result);
                 AlertsQueue.Clear();
                 AlertsQueue.Add(alert);
             }

@@ -68,10 +68,10 @@ namespace MacAgent.Monitoring
         public TopProcessInfo GetProcessInfo(string command)
         {
             Work();
-            var headerlines = this.processes[0]; this.processes.RemoveAt(0); // remove the column header line
+            var headerLine = this.processes[0]; this.processes.RemoveAt(0); // remove the column header line
             foreach (var line in this.processes)
             {
-                var info = TopProcessInfo.ParseFromString(headerlines, line);
+                var info = TopProcessInfo.ParseFromString(headerLine, line);
                 if (info.Command == command)
                 {
                     return info;

@@ -25,7 +25,7 @@ namespace MacAgent.Monitoring
 		private Dictionary<IResourceCounter, int> _failedCounts = new Dictionary<IResourceCounter, int>();
 		private Dictionary<string, int> _instanceProcessId = new Dictionary<string, int>();
 		private bool _disposed;
-		private Monitor<ResourceMonitorData, ResourceMonitorAlert> behindmonitor;
+		private Monitor<ResourceMonitorData, ResourceMonitorAlert> _innerMonitor;
 
 		private static readonly Logger Logger = NLog.LogManager.GetCurrentClassLogger();
 
@@ -74,17 +74,17 @@ namespace MacAgent.Monitoring
 				var perfData = (PerformanceResourceMonitorData)MonitorData;
 				if (perfData.UsageType == ResourceUsageType.CPU)
 				{
-					behindmonitor = new CPUUsageMonitor();
+					_innerMonitor = new CPUUsageMonitor();
 					Hashtable settings = new Hashtable();
 					settings["MonitorData"] = perfData;
-					behindmonitor.Initialize(settings);
+					_innerMonitor.Initialize(settings);
 				}
 				else if (perfData.UsageType == ResourceUsageType.Memory)
 				{
-					behindmonitor = new MemoryUsageMonitor();
+					_innerMonitor = new MemoryUsageMonitor();
 					Hashtable settings = new Hashtable();
 					settings["MonitorData"] = perfData;
-					behindmonitor.Initialize(settings);
+					_innerMonitor.Initialize(settings);
 				}
 			}
 			else if (MonitorData is DiskPerformanceResourceMonitorData)
@@ -196,17 +196,17 @@ namespace MacAgent.Monitoring
 				var processData = (ProcessResourceMonitorData)MonitorData;
 				if (processData.UsageType == ResourceUsageType.CPU)
 				{
-					behindmonitor = new CPUUsageMonitor();
+					_innerMonitor = new CPUUsageMonitor();
 					Hashtable settings = new Hashtable();
 					settings["MonitorData"] = processData;
-					behindmonitor.Initialize(settings);
+					_innerMonitor.Initialize(settings);
 				}
 				else if (processData.UsageType == ResourceUsageType.Memory)
 				{
-					behindmonitor = new MemoryUsageMonitor();
+					_innerMonitor = new MemoryUsageMonitor();
 					Hashtable settings = new Hashtable();
 					settings["MonitorData"] = processData;
-					behindmonitor.Initialize(settings);
+					_innerMonitor.Initialize(settings);
 				}
 			}
 		}
@@ -215,9 +215,9 @@ namespace MacAgent.Monitoring
 		{
 			get
 			{
-				if(behindmonitor != null)
+				if(_innerMonitor != null)
 				{
-					return behindmonitor.AlertsQueue;
+					return _innerMonitor.AlertsQueue;
 				}
 				else
 				{
@@ -226,9 +226,9 @@ namespace MacAgent.Monitoring
 			}
 			set
 			{
-				if(behindmonitor != null)
+				if(_innerMonitor != null)
 				{
-					behindmonitor.AlertsQueue = value;
+					_innerMonitor.AlertsQueue = value;
 				}
 				else
 				{
@@ -247,9 +247,9 @@ namespace MacAgent.Monitoring
 
 		private MonitorSchedule DoMonitor()
 		{
-			if (behindmonitor != null)
+			if (_innerMonitor != null)
 			{
-				behindmonitor.Execute();
+				_innerMonitor.Execute();
 			}
 			else
 			{

@@ -17,8 +17,8 @@ namespace MacAgent.Network
             var arpEntries = new List<ArpEntry>();
 
             ProcessInfo arpProcessInfo = new ProcessInfo(ArpPath, ArpArgs);
-            ProcessExecutor processExectutor = new ProcessExecutor();
-            ProcessResult arpResult = processExectutor.Execute(arpProcessInfo);
+            ProcessExecutor processExecutor = new ProcessExecutor();
+            ProcessResult arpResult = processExecutor.Execute(arpProcessInfo);
 
             if (arpResult.Failed)
             {

@@ -87,7 +87,7 @@ namespace MacAgent.EndpointSecurity.Webroot
                 try
                 {
                     DictPlistElement plist = PlistReader.ReadPlist(File.ReadAllText(path)).Content.GetInstanceOf<DictPlistElement>();
-                    DictPlistElement plistProductStatus = plist.Value["PRODUCTSTATUS"].GetInstanceOf<DictPlistElement>();
+                    DictPlistElement plistProductStatus = plist.Value[WebrootHelperConsts.PRODUCTSTATUS_TAG].GetInstanceOf<DictPlistElement>();
                     IntegerPlistElement sValueInt;
                     data =
                         new WebrootAgentData
@@ -129,7 +129,7 @@ namespace MacAgent.EndpointSecurity.Webroot
                                                 }
                         };
 
-                    Func<DictPlistElement, WebrootThreatData> createThreadData = (DictPlistElement threat) => new WebrootThreatData
+                    Func<DictPlistElement, WebrootThreatData> createThreatData = (DictPlistElement threat) => new WebrootThreatData
                     {
                        Detected = int.Parse(threat.TryGetValue("Detected", out sValue) ? sValue.Value : "0"),
                        ThreatName = threat.TryGetValue("ThreatName", out sValue) ? sValue.Value : string.Empty,
@@ -138,16 +138,16 @@ namespace MacAgent.EndpointSecurity.Webroot
 
                     try
                     {
-                        data.ActiveThreats = (plist.Value["ACTIVE"].GetInstanceOf<ArrayPlistElement>().Value ?? Enumerable.Empty<PlistElement>()).Select(at=>at.GetInstanceOf<DictPlistElement>()).Select(threat => createThreadData(threat)).ToArray();
+                        data.ActiveThreats = (plist.Value[WebrootHelperConsts.ACTIVE_TAG].GetInstanceOf<ArrayPlistElement>().Value ?? Enumerable.Empty<PlistElement>()).Select(at=>at.GetInstanceOf<DictPlistElement>()).Select(threat => createThreatData(threat)).ToArray();
                     }
-                    catch (Exception excActiveThreadds)
+                    catch (Exception exc)
                     {
-                        Logger.Warn("AES - Unable to parse active threats. Message-{0}", excActiveThreadds.Message);
+                        Logger.Warn("AES - Unable to parse active threats. Message-{0}", exc.Message);
                     }
 
                     try
                     {
-                        data.HistoryThreats = (plist.Value["HISTORY"].GetInstanceOf<ArrayPlistElement>().Value ?? Enumerable.Empty<PlistElement>()).Select(e => e.GetInstanceOf<DictPlistElement>()).Select(threat => createThreadData(threat)).ToArray();
+                        data.HistoryThreats = (plist.Value[WebrootHelperConsts.HISTORY_TAG].GetInstanceOf<ArrayPlistElement>().Value ?? Enumerable.Empty<PlistElement>()).Select(e => e.GetInstanceOf<DictPlistElement>()).Select(threat => createThreatData(threat)).ToArray();
                     }
                     catch (Exception exc)
                     {
