@@ -21,7 +21,6 @@ namespace MacAgent.Monitoring
 		private const string IdProcess = "ID Process";
 		private const string ProcessorTimeCounterName = "% Processor Time";
 		private const string MemoryUsedPhysicalCounterName = "% Used Physical";
-		private int _failedCount;
 		private Dictionary<IResourceCounter, int> _failedCounts = new Dictionary<IResourceCounter, int>();
 		private Dictionary<string, int> _instanceProcessId = new Dictionary<string, int>();
 		private bool _disposed;
@@ -258,7 +257,7 @@ namespace MacAgent.Monitoring
 					AlertsQueue.Clear();
 				foreach (var counter in _resourceCounters)
 				{
-					_failedCounts.TryGetValue(counter, out _failedCount);
+					_failedCounts.TryGetValue(counter, out var failedCount);
 					var value = 0.0f;
 					try
 					{
@@ -349,16 +348,16 @@ namespace MacAgent.Monitoring
 					{
 						if (counter.CounterOperand == COUNTER_OPERAND.LESS_THAN ?  value > MonitorData.ThreshHold : value < MonitorData.ThreshHold)
 						{
-							_failedCount++;
+							failedCount++;
 							counterStates[counter] = (true);
 						}
-						else if (_failedCount > 0)
+						else if (failedCount > 0)
 						{
-							_failedCount--;
+							failedCount--;
 							counterStates[counter] = (false);
 						}
 					}
-					if (_failedCount > MonitorData.FailSampleCount)
+					if (failedCount > MonitorData.FailSampleCount)
 					{
 						counterStates[counter] = (true);
 						if (AlertCount == 0)
@@ -435,11 +434,11 @@ namespace MacAgent.Monitoring
 							}
 						}
 					}
-					if (_failedCount > MonitorData.FailSampleCount && MonitorData.ThreshHold != -1)
+					if (failedCount > MonitorData.FailSampleCount && MonitorData.ThreshHold != -1)
 					{
-						_failedCount = (MonitorData.FailSampleCount == 0) ? 0 : 1;
+						failedCount = (MonitorData.FailSampleCount == 0) ? 0 : 1;
 					}
-					_failedCounts[counter] = _failedCount;
+					_failedCounts[counter] = failedCount;
 				}
 
 				if (MonitorData.RespondOnThresholdOnly && (AlertCount == 1))
